@@ -1,0 +1,6 @@
+using torneTec.HostCoreServer.HWSystem.Frame;
+
+namespace torneTec.HostCoreServer.HWSystem.Serialization
+{
+    public delegate void SelectDelegate(ModulePosition position);
+}
