@@ -207,7 +207,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization.Migrate
             positionNode.Attributes.Create("Value").Value = position.GetId();
         }
 
-        private INode DeserializeProperties(ICoreSerializeNode iCoreSerializeNode)
+        internal static INode DeserializeProperties(ICoreSerializeNode iCoreSerializeNode)
         {
             var node = iCoreSerializeNode.Attributes.Item(Name).Value.ToString();
             var tmp = new DataNodeCreator().CreateNode(node);

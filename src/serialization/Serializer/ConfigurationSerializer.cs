@@ -238,6 +238,47 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization;
 
         #endregion
 
+        private IHWObjectConfiguration DeserializeBlock(ICoreSerializeNode block, IMementoContainer container)
+        {
+            try
+            {
+                var position = CreateModulePosition(block.Nodes[TopologySerializer.GetIndex(block, Position)]);
+                IHWMemento memento = container.GetSerializerMemento(position);
+                try
+                {
+                    IHardwareObject hardwareObject = builder.CreateHardwareObject(memento);
+                    ((IRunTask)hardwareObject).Run(InitModuleTask);
+
+                    var result = hardwareObject.CreateConfigElement();
+
+                    if (result != null)
+                    {
+                        DeserializeConfigurationNode(block.Nodes[1], result.ConfigData);
+                    }
+
+                    if (result is IModuleConfiguration module)
+                    {
+                        DeserializeModuleChannels(block, module);
+                        DeserializeModulePorts(block, module);
+                    }
+
+                    CheckIfPluginWasInstalled(block, result);
+
+                    return result;
+                }
+                catch
+                {
+                    MessageFactory.MessageManager.Submit(new LoadConfigModuleFailed(position.DSNumber, position.Layer, position.Slot));
+                }
+            }
+            catch
+            {
+                MessageFactory.MessageManager.Submit(new LoadModuleBlockFailed());
+            }
+
+            return null;
+        }
+
         private static ICoreSerializeNode SaveHardwareConfiguration(ICoreSerializeNode node, IHWObjectConfiguration module)
         {
             var block = node.Nodes.Create(Hardwareconfiguration);
