@@ -26,6 +26,7 @@ public class ConfigurationSerializerTests
         }
 
         Assert.Equal(["HardwareConfiguration", "ModuleBlock"], saved.Nodes.Select(node => node.Name));
+        saved.Nodes[1].Nodes[2].Nodes[0].Nodes.Remove(0); // a channel saved without a configuration
         var board = new ConfigurationSerializer().Deserialize(saved.Nodes[0], container);
         var loaded = (IModuleConfiguration)new ConfigurationSerializer().Deserialize(saved.Nodes[1], container);
 

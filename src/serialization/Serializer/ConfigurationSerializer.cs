@@ -86,7 +86,10 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization;
                 var channelNo = Convert.ToInt32(channelNode.Attributes["No"].Value);
 
                 IModuleChannel channel = element.Channels[channelNo - 1];
-                DeserializeConfigurationNode(channelNode.Nodes[0], channel.ConfigData);
+                if (channelNode.Nodes.Count > 0)
+                {
+                    DeserializeConfigurationNode(channelNode.Nodes[0], channel.ConfigData);
+                }
             }
         }
 
