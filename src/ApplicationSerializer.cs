@@ -4,11 +4,9 @@ using torneTec.HostCoreServer.HWSystem.Frame;
 using torneTec.HostCoreServer.SystemConfiguration;
 
 namespace torneTec.HostCoreServer.HWSystem.Serialization;
-#if false // Documentation tags
 /// <summary>
 /// This class is responsible for serializing the application definition.
 /// </summary>
-#endif
     public class ApplicationSerializer
     {
         #region Members

@@ -7,11 +7,9 @@ using torneTec.HostCoreServer.HWSystem.DataStorage;
 using torneTec.HostCoreServer;
 
 namespace torneTec.HostCoreServer.HWSystem.Serialization;
-#if false // Documentation tags
 /// <summary>
 /// Serializes and deserializes <see cref="IHWObjectConfiguration"/> objects.
 /// </summary>
-#endif
     public partial class ConfigurationSerializer
     {
         #region Members
@@ -31,11 +29,9 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization;
 
         #region Construction
 
-        #if false // Documentation tags
         /// <summary>
         /// Constructs the class.
         /// </summary>
-        #endif
         public ConfigurationSerializer()
         {
             builder = AssemblyLoader.CreateObject<ITopologyBuilder>(TopologyBuilderClass);

@@ -9,11 +9,9 @@ using torneTec.HostCoreServer.HWSystem.Frame.Builder;
 using torneTec.HostCoreServer.HWSystem.Serialization.Migrate;
 
 namespace torneTec.HostCoreServer.HWSystem.Serialization;
-#if false // Documentation tags
 /// <summary>
 /// Serializes and deserializes the hardware objects of the topology.
 /// </summary>
-#endif
     public class TopologySerializer
     {
         #region Members

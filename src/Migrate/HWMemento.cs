@@ -3,11 +3,9 @@ using System.Collections;
 using torneTec.HostCoreServer.HWSystem.Frame;
 
 namespace torneTec.HostCoreServer.HWSystem.Serialization.Migrate;
-#if false // Documentation tags
 /// <summary>
 /// Class used to deserialize a hardware object state
 /// </summary>
-#endif
 internal struct HWMemento : IHWMemento, IEnumerable<KeyValuePair<string, object>>
 {
 	private readonly string deviceName;
