@@ -26,7 +26,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization;
         {
             foreach (var child in node.Nodes[0].Nodes)
             {
-                var memento = new TopologySerializer().DeserializeHWObect(child).GetMemento();
+                var memento = new TopologySerializer().DeserializeHWObject(child).GetMemento();
 
                 container.AddMemento(memento);
             }

@@ -55,7 +55,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization;
             StripInvalidCharacters(hwObject);
         }
 
-        public IHardwareObject DeserializeHWObect(ICoreSerializeNode node)
+        public IHardwareObject DeserializeHWObject(ICoreSerializeNode node)
         {
             var inventory = new Dictionary<string, object>();
             foreach (var item in node.Nodes[2].Nodes)

@@ -182,10 +182,10 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization.Migrate
             var cnodes = new CoreSerializeNodesClass();
             for (int j = 0; j < modulePorts.Nodes.Count; j++)
             {
-                var chNode = modulePorts.Nodes.Item(j);
-                var signalPosition = MakeDeseriliazedSignalPosition(chNode);
+                var portNode = modulePorts.Nodes.Item(j);
+                var signalPosition = MakeDeserializedSignalPosition(portNode);
 
-                var itemCloned = CloneSerializeNode(chNode);
+                var itemCloned = CloneSerializeNode(portNode);
                 itemCloned.Attributes.Create("PortId").Value = signalPosition.GetId();
 
                 cnodes.Add(itemCloned);
@@ -195,9 +195,9 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization.Migrate
 
         private const string PortPrefix = "Port_";
 
-        private static SignalPosition MakeDeseriliazedSignalPosition(ICoreSerializeNode channelNode)
+        private static SignalPosition MakeDeserializedSignalPosition(ICoreSerializeNode portNode)
         {
-            return new SignalPosition(channelNode.Name.Replace('_', ';').Substring(PortPrefix.Length));
+            return new SignalPosition(portNode.Name.Replace('_', ';').Substring(PortPrefix.Length));
         }
         
         private static void CreatePosition(ICoreSerializeNode selected, ModulePosition position)
