@@ -14,7 +14,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization;
         private const string Address = "Address";
         private const string Channel = "Channel";
         private const string Channels = "Channels";
-        private const string Configuration = "Application";
+        private const string Application = "Application";
         private const string Used = "Used";
         private string deviceName;
 
@@ -43,15 +43,15 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization;
 
         public void Deserialize(IBlock configurationObject, ICoreSerializeNode node)
         {
-            var configurationNode = GetNode(Configuration, node);
-            if (configurationNode == null)
+            var applicationNode = GetNode(Application, node);
+            if (applicationNode == null)
             {
                 return;
             }
 
             if (configurationObject.SubBlocks != null)
             {
-                var channelsNode = GetNode(Channels, configurationNode);
+                var channelsNode = GetNode(Channels, applicationNode);
 
                 foreach (var keyValuePair in GetChannelIterator(configurationObject, channelsNode))
                 {
@@ -62,18 +62,18 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization;
 
         public void Serialize(IBlock configurationObject, ICoreSerializeNode node)
         {
-            var configNode = node.Nodes.Create(Configuration);
+            var applicationNode = node.Nodes.Create(Application);
 
             if (configurationObject.SubBlocks != null)
             {
-                var channelsNode = configNode.Nodes.Create(Channels);
+                var channelsNode = applicationNode.Nodes.Create(Channels);
 
-                foreach (IChannel subModule in configurationObject.SubBlocks)
+                foreach (IChannel channel in configurationObject.SubBlocks)
                 {
                     var channelNode = channelsNode.Nodes.Create(Channel);
 
-                    channelNode.Attributes.Create(Address).Value = subModule.Address;
-                    channelNode.Attributes.Create(Used).Value = subModule.IsUsed.ToString();
+                    channelNode.Attributes.Create(Address).Value = channel.Address;
+                    channelNode.Attributes.Create(Used).Value = channel.IsUsed.ToString();
                 }
             }
         }

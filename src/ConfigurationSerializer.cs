@@ -18,8 +18,8 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization;
         private const string Type = "TypeId";
         private const string Value = "Value";
         private const string TopologyBuilderClass = "torneTec.HostCoreServer.HWSystem.Frame.Builder.ITopologyBuilder";
-        private const string Moduleblock = "ModuleBlock";
-        private const string Hardwareconfiguration = "HardwareConfiguration";
+        private const string ModuleBlock = "ModuleBlock";
+        private const string HardwareConfiguration = "HardwareConfiguration";
 
         ITopologyBuilder builder;
 
@@ -108,7 +108,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization;
 
         private ICoreSerializeNode SerializeBlock(ICoreSerializeNode node, IModuleConfiguration module, IHWMemento memento)
         {
-            var block = node.Nodes.Create(Moduleblock);
+            var block = node.Nodes.Create(ModuleBlock);
 
             block.Version = 2;
             SerializeModulePosition(block, module.ModulePosition);
@@ -182,7 +182,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization;
         #region ICoreSerializer Members
         public IHWObjectConfiguration Deserialize(ICoreSerializeNode node, IMementoContainer container)
         {
-            if (node.Name == Moduleblock)
+            if (node.Name == ModuleBlock)
             {
                 return DeserializeBlock(node, container);
             }
@@ -280,7 +280,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization;
 
         private static ICoreSerializeNode SaveHardwareConfiguration(ICoreSerializeNode node, IHWObjectConfiguration module)
         {
-            var block = node.Nodes.Create(Hardwareconfiguration);
+            var block = node.Nodes.Create(HardwareConfiguration);
 
             block.Version = 2;
             SerializeModulePosition(block, module.ModulePosition);

@@ -11,7 +11,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization.Migrate
     public class MigrationProvider : MigrationProviderBase<ICoreSerializeNode>
     {
         private const string TopologyName = "HWTopology";
-        private const string GenericFlagsConst = "GenericFlags";
+        private const string GenericFlags = "GenericFlags";
         private const string DeviceType =  "DeviceType";
         internal const string Parent = "Parent";
         internal const string Position = "Position";
@@ -207,16 +207,16 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization.Migrate
             positionNode.Attributes.Create("Value").Value = position.GetId();
         }
 
-        internal static INode DeserializeProperties(ICoreSerializeNode iCoreSerializeNode)
+        internal static INode DeserializeProperties(ICoreSerializeNode propertiesNode)
         {
-            var node = iCoreSerializeNode.Attributes.Item(Name).Value.ToString();
-            var tmp = new DataNodeCreator().CreateNode(node);
-            if (tmp is IDataModelNode propTon)
+            var name = propertiesNode.Attributes.Item(Name).Value.ToString();
+            var properties = new DataNodeCreator().CreateNode(name);
+            if (properties is IDataModelNode dm)
             {
-                ((ICoreSerialize)propTon.ConsistentNode).Read(iCoreSerializeNode);
+                ((ICoreSerialize)dm.ConsistentNode).Read(propertiesNode);
             }
 
-            return tmp;
+            return properties;
         }
 
         private IDictionary<string, object> DeserializeInventoryData(ICoreSerializeNode pVal)
@@ -240,7 +240,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization.Migrate
             ReadMultiDimArray<uint>(pVal.Nodes.Item(chNodesIndex), out uint[][] digChnlMap);
             ++chNodesIndex;
 
-            var genericFlags = Convert.ToInt32(pVal.Elements.Item(GenericFlagsConst).Value,
+            var genericFlags = Convert.ToInt32(pVal.Elements.Item(GenericFlags).Value,
                 CultureInfo.InvariantCulture);
 
             var diagInfoMap = Convert.ToInt32(pVal.Elements.Item(DiagInfoMask).Value,
@@ -253,7 +253,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization.Migrate
                 {"IopChnlMap", iopChnlMap },
                 {DigInMask, digInMap },
                 {"ChnlCnt", chnlCnt },
-                {GenericFlagsConst, genericFlags },
+                {GenericFlags, genericFlags },
                 {DiagInfoMask, diagInfoMap },
                 {DigOutMask, digOutMap}
             };
@@ -264,15 +264,15 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization.Migrate
             map = null;
             if (element.Value != null)
             {
-                var ioChnlMapStr = element.Value.ToString();
+                var arrayStr = element.Value.ToString();
 
-                if (ioChnlMapStr.Length == 0)
+                if (arrayStr.Length == 0)
                 {
                     map = new T[0];
                     return;
                 }
 
-                var elemStrs = ioChnlMapStr.Trim().Split(' ');
+                var elemStrs = arrayStr.Trim().Split(' ');
                 map = new T[elemStrs.Length];
                 for (int i = 0; i < elemStrs.Length; ++i)
                     map[i] = (T)Convert.ChangeType(elemStrs[i], typeof(T), CultureInfo.InvariantCulture);
