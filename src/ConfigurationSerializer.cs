@@ -44,8 +44,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization;
         internal static ModulePosition CreateModulePosition(ICoreSerializeNode position)
         {
             string type = position.Attributes[Type].Value;
-            string strModuleId = position.Attributes[Value].Value;
-            var moduleId = strModuleId;
+            string moduleId = position.Attributes[Value].Value;
 
             return ModulePositionFactory.Get(type, moduleId);
         }
@@ -187,12 +186,11 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization;
                 return DeserializeBlock(node, container);
             }
 
-            ICoreSerializeNode block = node;
-            CheckIfCorrectVersion(block);
+            CheckIfCorrectVersion(node);
 
             try
             {
-                var position = CreateModulePosition(block.Nodes[TopologySerializer.GetIndex(block, Position)]);
+                var position = CreateModulePosition(node.Nodes[TopologySerializer.GetIndex(node, Position)]);
                 IHWMemento memento = container.GetSerializerMemento(position);
                 try
                 {
@@ -203,10 +201,10 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization;
 
                     if (result != null)
                     {
-                        DeserializeConfigurationNode(block.Nodes[1], result.ConfigData);
+                        DeserializeConfigurationNode(node.Nodes[1], result.ConfigData);
                     }
 
-                    CheckIfPluginWasInstalled(block, result);
+                    CheckIfPluginWasInstalled(node, result);
 
                     return result;
                 }

@@ -37,12 +37,12 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization.Migrate
         public override ICoreSerializeNode MigrateItem(ICoreSerializeNode item)
         {
             var newItem = new CoreSerializeNodeClass("Component");
-            ((ICoreSerializeNode)newItem).Attributes.Create("type").Value = "HardwareTopology";
+            newItem.Attributes.Create("type").Value = "HardwareTopology";
 
-            var application = ((ICoreSerializeNode)newItem).Nodes.Create("Application");
+            var application = newItem.Nodes.Create("Application");
             var topology = application.Nodes.Create("Topology");
 
-            var moduleBlocks = ((ICoreSerializeNode)newItem).Nodes.Create("ModuleBlocks");
+            var moduleBlocks = newItem.Nodes.Create("ModuleBlocks");
             var selected = application.Nodes.Create("Selected");
             Read(item, topology, moduleBlocks, selected);
 
@@ -228,7 +228,6 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization.Migrate
                 out int[] digInMap);
 
             int chNodesIndex = 0;
-            pVal.Nodes.Item(chNodesIndex);
 
             DeserializeArray<int>(pVal.Elements.Item(DigOutMask),
                 out int[] digOutMap); 
